@@ -1,0 +1,10 @@
+using System.Windows;
+namespace RDR2LoadingScreenGenerator
+{
+    /// <summary>
+    /// The program's start: App.xaml opens the main window.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
