@@ -147,7 +147,7 @@ namespace RDR2LoadingScreenGenerator.Backend
 
                 xmlWriter.WriteStartElement("Resource");
 
-                xmlWriter.WriteStartElement("FileReplacements");
+                xmlWriter.WriteStartElement("FileReplacement");
 
                 xmlWriter.WriteElementString("GamePath", "platform:/data/ui/loading_screen_images");
                 xmlWriter.WriteElementString("FilePath", "loading_screen_images");

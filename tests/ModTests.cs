@@ -104,7 +104,7 @@ namespace RDR2LoadingScreenGenerator.Tests
             Assert.Equal("2.1.0", (string?)install.Element("Version"));
             Assert.Equal("https://example.com/mod", (string?)install.Element("Link"));
             Assert.Equal("Some metadata", (string?)install.Element("Metadata"));
-            Assert.Equal(new[] { "platform:/data/ui/loading_screen_images", "update:/x64/data/ui/locationbasedloadingscreendata.ymt", "update:/x64/data/ui/locationbasedloadingscreendata_patch.ymt" }, install.Descendants("GamePath").Select(path => path.Value));
+            Assert.Equal(new[] { "platform:/data/ui/loading_screen_images", "update:/x64/data/ui/locationbasedloadingscreendata.ymt", "update:/x64/data/ui/locationbasedloadingscreendata_patch.ymt" }, install.Descendants("FileReplacement").Select(replacement => (string?)replacement.Element("GamePath")));
 
             // The root element's name starts with a digit, which XML parsers refuse, so it is
             // checked in the text and renamed before parsing.
