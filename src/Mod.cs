@@ -83,14 +83,23 @@ namespace RDR2LoadingScreenGenerator.Backend
             // order does not matter for its contents.
             GenerateLoadingScreenFile(realfolder.FullName);
             GenerateEmptyLoadingScreenFile(realfolder.FullName);
-            if (Directory.Exists(exportfolder + "\\" + realfolder.Name))
+            // The export target is the zip when compressing and the folder otherwise.
+            string target = exportfolder + "\\" + realfolder.Name + (compress ? ".zip" : "");
+            if (compress ? File.Exists(target) : Directory.Exists(target))
             {
-                var msgbox = MessageBox.Show(exportfolder + "\\" + realfolder.Name + " already exists. Do you want to overwrite the folder? (This will permanently delete the original folder.)", "Folder Already Exists", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                var msgbox = MessageBox.Show(target + " already exists. Do you want to overwrite it? (This will permanently delete the original.)", "Export Already Exists", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 // Yes removes the existing export target so that the Move or zip below can reuse
                 // the name. No discards the temp build and stops the export.
                 if (msgbox == MessageBoxResult.Yes)
                 {
-                    Directory.Delete(exportfolder + "\\" + realfolder.Name, true);
+                    if (compress)
+                    {
+                        File.Delete(target);
+                    }
+                    else
+                    {
+                        Directory.Delete(target, true);
+                    }
                 }
                 if (msgbox == MessageBoxResult.No)
                 {
