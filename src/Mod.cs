@@ -116,7 +116,8 @@ namespace RDR2LoadingScreenGenerator.Backend
             }
             else
             {
-                Directory.Move(realfolder.FullName, exportfolder + "\\" + realfolder.Name);
+                // Unlike Directory.Move, this also moves the folder onto another drive.
+                Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(realfolder.FullName, exportfolder + "\\" + realfolder.Name);
             }
         }
 
