@@ -25,7 +25,7 @@ namespace RDR2LoadingScreenGenerator.Backend
         private System.Windows.Threading.Dispatcher dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
         /// <summary>
-        /// Because this is async void, an exception from a bad file is not returned to the caller.
+        /// A file that can't be opened as an image is left out, and a message box names it.
         /// </summary>
         public async void AddImages(string[] filepaths)
         {
@@ -36,7 +36,15 @@ namespace RDR2LoadingScreenGenerator.Backend
             {
                 dispatcher.Invoke(() =>
                 {
-                    Images.Add(new(filepath, 10, new()));
+                    // Image.FromFile throws OutOfMemoryException for a file that isn't an image.
+                    try
+                    {
+                        Images.Add(new(filepath, 10, new()));
+                    }
+                    catch (Exception e) when (e is OutOfMemoryException or IOException)
+                    {
+                        MessageBox.Show(filepath + " could not be opened as an image.", "Image Not Added", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
                 });
             }));
         }
