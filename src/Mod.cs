@@ -55,6 +55,13 @@ namespace RDR2LoadingScreenGenerator.Backend
         /// </summary>
         public void Export(bool compress, string exportfolder)
         {
+            // With no name, the temp build folder would be the temp folder itself, and the export
+            // target the export folder itself, and both would be deleted.
+            if (string.IsNullOrWhiteSpace(Name))
+            {
+                MessageBox.Show("The mod needs a name before it can be exported.", "No Name", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             if (Directory.Exists(Path.GetTempPath() + Name))
             {
                 Directory.Delete(Path.GetTempPath() + Name, true);
