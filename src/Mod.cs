@@ -1,4 +1,5 @@
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Windows;
@@ -228,18 +229,18 @@ namespace RDR2LoadingScreenGenerator.Backend
                     xmlWriter.WriteStartElement("OnscreenDuration");
                     // ScreenTime is in seconds and is written in milliseconds, so 2.5 becomes
                     // 2500.
-                    xmlWriter.WriteAttributeString("value", Math.Round(image.ScreenTime * 1000).ToString());
+                    xmlWriter.WriteAttributeString("value", Math.Round(image.ScreenTime * 1000).ToString(CultureInfo.InvariantCulture));
                     xmlWriter.WriteEndElement();
 
                     xmlWriter.WriteStartElement("Position");
                     // The coordinates are rounded to whole numbers and then given a fixed
                     // fractional suffix, so 12.7 is written as "13.00000000".
-                    xmlWriter.WriteAttributeString("x", Math.Round(image.Position.X).ToString() + ".00000000");
-                    xmlWriter.WriteAttributeString("y", Math.Round(image.Position.Y).ToString() + ".00000000");
+                    xmlWriter.WriteAttributeString("x", Math.Round(image.Position.X).ToString(CultureInfo.InvariantCulture) + ".00000000");
+                    xmlWriter.WriteAttributeString("y", Math.Round(image.Position.Y).ToString(CultureInfo.InvariantCulture) + ".00000000");
                     xmlWriter.WriteEndElement();
 
                     xmlWriter.WriteStartElement("Radius");
-                    xmlWriter.WriteAttributeString("value", Math.Round(image.Radius).ToString() + ".00000000");
+                    xmlWriter.WriteAttributeString("value", Math.Round(image.Radius).ToString(CultureInfo.InvariantCulture) + ".00000000");
                     xmlWriter.WriteEndElement();
 
                     xmlWriter.WriteStartElement("Tags");

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Numerics;
@@ -94,7 +95,17 @@ namespace RDR2LoadingScreenGenerator.Tests
             park.Tags = "night, rain".Split(',', StringSplitOptions.TrimEntries);
             park.District = "BAYOU";
 
-            mod.Export(false, exportFolder);
+            // Swedish formats write U+2212 in place of "-", which the slide file must not take.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new("sv-SE");
+            try
+            {
+                mod.Export(false, exportFolder);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             string modFolder = Path.Combine(exportFolder, "LoadingScreenTestFolder");
             XElement install = XElement.Load(Path.Combine(modFolder, "install.xml"));
