@@ -127,13 +127,13 @@ namespace RDR2LoadingScreenGenerator.Backend
             {
                 // The zip holds the mod folder itself as its root entry because
                 // includeBaseDirectory is true.
-                ZipFile.CreateFromDirectory(realfolder.FullName, exportfolder + "\\" + realfolder.Name + ".zip", CompressionLevel.SmallestSize, true);
+                ZipFile.CreateFromDirectory(realfolder.FullName, target, CompressionLevel.SmallestSize, true);
                 Directory.Delete(realfolder.FullName, true);
             }
             else
             {
                 // Unlike Directory.Move, this also moves the folder onto another drive.
-                Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(realfolder.FullName, exportfolder + "\\" + realfolder.Name);
+                Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(realfolder.FullName, target);
             }
         }
 
