@@ -74,10 +74,8 @@ namespace RDR2LoadingScreenGenerator.Backend
             // Quality 100 keeps the PNG-to-JPEG conversion as close to lossless as the format
             // allows.
             ImageCodecInfo imageEncoder = GetEncoderInfo("image/jpeg")!;
-            Encoder qualityEncoder = Encoder.Quality;
             EncoderParameters parameters = new(1);
-            EncoderParameter encoderParameter = new(qualityEncoder, 100L);
-            parameters.Param[0] = encoderParameter;
+            parameters.Param[0] = new(Encoder.Quality, 100L);
 
             foreach (RDR2Image image in Images)
             {
