@@ -300,17 +300,15 @@ namespace RDR2LoadingScreenGenerator.Backend
         /// Returns null when no encoder has the given MIME type. Export assumes that a JPEG encoder
         /// is present.
         /// </summary>
-        private static ImageCodecInfo GetEncoderInfo(string mimeType)
+        private static ImageCodecInfo? GetEncoderInfo(string mimeType)
         {
-            int j;
-            ImageCodecInfo[] encoders;
-            encoders = ImageCodecInfo.GetImageEncoders();
-            for (j = 0; j < encoders.Length; ++j)
+            ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
+            for (int j = 0; j < encoders.Length; ++j)
             {
                 if (encoders[j].MimeType == mimeType)
                     return encoders[j];
             }
-            return null!;
+            return null;
         }
     }
 }
